@@ -2,15 +2,6 @@ using System;
 
 namespace LormeLio
 {
-    internal enum HeartbeatAction
-    {
-        Ok,
-        WarnHang,
-        KillHung,
-        SleepReset,
-        Waiting
-    }
-
     internal readonly struct HeartbeatDecision
     {
         internal HeartbeatAction Action { get; }

@@ -2,6 +2,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Media;
 using System.Windows.Threading;
+using LormeLio.Packaging;
 
 namespace LormeLio;
 

@@ -191,7 +191,7 @@ internal static class StartupSound
                 return target;
             }
         }
-        catch { }
+        catch (Exception ex) { HostLog.Write("startup-sound extract " + ex.Message); }
         return null;
     }
 }

@@ -80,11 +80,12 @@ internal static class WorkAreaFit
         try
         {
             var screen = System.Windows.Forms.Screen.FromHandle(hwnd);
-            // Stays in device pixels, the units the native structure uses.
+            // Stays in device pixels, the units the native structure uses. The maximize position is
+            // relative to the monitor's own origin, not the virtual desktop.
             var work = screen.WorkingArea;
             var info = Marshal.PtrToStructure<MinMaxInfo>(lParam);
-            info.MaxPosition.X = work.Left;
-            info.MaxPosition.Y = work.Top;
+            info.MaxPosition.X = work.Left - screen.Bounds.Left;
+            info.MaxPosition.Y = work.Top - screen.Bounds.Top;
             info.MaxSize.X = work.Width;
             info.MaxSize.Y = work.Height;
             // MaxTrackSize is capped too, so dragging an edge cannot grow the window past the work

@@ -152,10 +152,10 @@ namespace LormeLio
                         try { _onPulpitReady?.Invoke(); }
                         catch { }
                         _onPulpitReady = null;
-                        int myAfter = 0;
-                        try { myAfter = GhostHwnd.CountStrays(new WindowInteropHelper(this).Handle); }
+                        int straysAfter = 0;
+                        try { straysAfter = GhostHwnd.CountStrays(new WindowInteropHelper(this).Handle); }
                         catch { }
-                        HostLog.Write("pulpit-ready hwnd-stray-after n=" + myAfter);
+                        HostLog.Write("pulpit-ready hwnd-stray-after n=" + straysAfter);
                         try { GhostHwnd.RevealHosted(new WindowInteropHelper(this).Handle); }
                         catch { }
                         ArmGhostSweep();

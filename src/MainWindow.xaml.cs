@@ -588,7 +588,7 @@ namespace LormeLio
         private static readonly int ResumeGraceSec = EnvInt("CODEX_RESUME_GRACE_SEC", 3, 0, 30);
         private bool _resumeHooked;
         private Thread? _uiBeat;
-        private long _uiAckSeq;           // seq odpowiedzianych przez uiDispatcher (Interlocked)
+        private long _uiAckSeq;           // seq odpowiedzianych przez Dispatcher (Interlocked)
         private int _powerSignal;         // 0/1: sygnal uspienia/wybudzenia system-side
 
         [DllImport("user32.dll", ExactSpelling = true)]
@@ -739,7 +739,7 @@ namespace LormeLio
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            // Lock-free publikacja po uiDispatcher: najwyzsze seq wygrywa.
+                            // Lock-free publikacja na Dispatcherze: najwyzsze seq wygrywa.
                             long cur;
                             do
                             {
